@@ -1,0 +1,10 @@
+namespace FwCore
+{
+    /// <summary>
+    /// Тип устройства.
+    /// </summary>
+    public enum DevTypeEnum
+    {
+        Forteresse = 1,
+    }
+}
