@@ -163,7 +163,7 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 									invalidPasswordError.FormatString = "@+OpenAdapter.InvalidPassword_IP";
 									break;
 
-								case "ArgusDevCloud":
+								case CloudProxy.ID:
 
 									invalidPasswordError.FormatString = "@+OpenAdapter.InvalidPassword_Cloud";
 									break;
