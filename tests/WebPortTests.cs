@@ -1,0 +1,87 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using BaseAdapterTransport.Core.Transport.Impl;
+using CloudStandIn;
+using Xunit;
+
+namespace Tests
+{
+	public class WebPortTests : IDisposable
+	{
+		private readonly StandInServer device = new StandInServer(Array.Empty<string>());
+
+		public WebPortTests()
+		{
+			this.device.Start(0, 0);
+		}
+
+		public void Dispose()
+		{
+			this.device.Dispose();
+		}
+
+		/// <summary> A loopback port where nothing listens </summary>
+		internal static int FreePort()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+			return port;
+		}
+
+		[Fact]
+		public async Task EchoesFramesThroughSyncAndAsyncCalls()
+		{
+			using var port = new WebPort(new Uri($"tcp://127.0.0.1:{this.device.DevicePort}"));
+
+			Assert.True(port.Open(CancellationToken.None, true));
+			Assert.True(port.IsOpen);
+			Assert.Equal($"IP: 127.0.0.1:{this.device.DevicePort}", port.ChannelIdent);
+			Assert.True(port.Write(new byte[] { 1, 2, 3 }));
+			Assert.Equal(new byte[] { 1, 2, 3 }, port.Read());
+			Assert.True(await port.WriteAsync(new byte[] { 4, 5 }, CancellationToken.None));
+			Assert.Equal(new byte[] { 4, 5 }, await port.ReadAsync(CancellationToken.None));
+		}
+
+		[Fact]
+		public void OpenWhereNothingListensReportsHostAndPort()
+		{
+			var free = FreePort();
+			using var port = new WebPort(new Uri($"tcp://127.0.0.1:{free}"));
+
+			Assert.False(port.Open(CancellationToken.None, true));
+
+			Assert.False(port.IsOpen);
+			var error = Assert.Single(port.OpenErrors);
+			Assert.Equal("@+OpenAdapter.DirectIP.Unavailable", error.FormatString);
+			Assert.Equal(new object[] { "127.0.0.1", free }, error.Parameters);
+		}
+
+		[Fact]
+		public void CancelledOpenThrowsAndRecordsTheCancellation()
+		{
+			using var port = new WebPort(new Uri($"tcp://127.0.0.1:{this.device.DevicePort}"));
+
+			Assert.Throws<OperationCanceledException>(() => port.Open(new CancellationToken(true)));
+
+			Assert.Equal("@+Отмена", Assert.Single(port.OpenErrors).FormatString);
+		}
+
+		[Fact]
+		public void ReadAfterThePeerClosesGivesNullAndCloses()
+		{
+			using var port = new WebPort(new Uri($"tcp://127.0.0.1:{this.device.DevicePort}"));
+			Assert.True(port.Open(CancellationToken.None, true));
+
+			this.device.Dispose();
+
+			Assert.Null(port.Read());
+			Assert.False(port.IsOpen);
+			Assert.False(port.Write(new byte[] { 1 }));
+		}
+	}
+}
