@@ -44,6 +44,18 @@ namespace Tests
 		}
 
 		[Fact]
+		public void CloseClosesTheProxyInTheCloud()
+		{
+			using var proxy = new CloudProxy("AB123");
+			Assert.True(proxy.Open(CancellationToken.None, true));
+			Assert.True(this.cloud.HasProxy("AB123"));
+
+			proxy.Close();
+
+			Assert.False(this.cloud.HasProxy("AB123"));
+		}
+
+		[Fact]
 		public void UnknownSerialDoesNotOpen()
 		{
 			using var proxy = new CloudProxy("zz-9");

@@ -1,8 +1,9 @@
 // Stand-in for the device cloud and the devices behind it; no real cloud server can be had here.
 // On the cloud port it answers the line protocol of stubs/DevCloudClient for the serials it was
-// given (any other is DeviceDisconnectedOrDidNotRegister), keeps SET values in memory and answers
-// each SEND by pushing the same frame back as DATA from that serial. On the device port it is a
-// device for WebPort that sends back every frame it gets. Both listen on 127.0.0.1.
+// given (any other is DeviceDisconnectedOrDidNotRegister), keeps SET values and the serials whose
+// proxy is open (PROXY to CLOSE) in memory and answers each SEND by pushing the same frame back as
+// DATA from that serial. On the device port it is a device for WebPort that sends back every
+// frame it gets. Both listen on 127.0.0.1.
 namespace CloudStandIn
 {
 	using System;
@@ -21,6 +22,8 @@ namespace CloudStandIn
 
 		private readonly ConcurrentDictionary<string, string> values = new ConcurrentDictionary<string, string>();
 
+		private readonly ConcurrentDictionary<string, bool> proxies = new ConcurrentDictionary<string, bool>();
+
 		private readonly ConcurrentDictionary<TcpClient, bool> clients = new ConcurrentDictionary<TcpClient, bool>();
 
 		private TcpListener cloudListener;
@@ -35,6 +38,9 @@ namespace CloudStandIn
 		public int CloudPort => ((IPEndPoint)this.cloudListener.LocalEndpoint).Port;
 
 		public int DevicePort => ((IPEndPoint)this.deviceListener.LocalEndpoint).Port;
+
+		/// <summary> Whether a proxy for the serial has been created and not closed </summary>
+		public bool HasProxy(string sn) => this.proxies.ContainsKey(sn);
 
 		/// <summary> Starts both listeners; port 0 takes a free port </summary>
 		public void Start(int cloudPort, int devicePort)
@@ -131,7 +137,10 @@ namespace CloudStandIn
 			{
 				case "PROXY":
 				case "WAIT":
+					this.proxies[sn] = true;
+					return "OK";
 				case "CLOSE":
+					this.proxies.TryRemove(sn, out _);
 					return "OK";
 				case "SEND" when parts.Length == 3:
 					push = $"DATA {sn} {parts[2]}";

@@ -375,12 +375,13 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 				client.ProxyData -= OnProxyData;
 				client.Error -= OnError;
 				// Read the flag before clearing it so CloseProxy runs only when the proxy was
-				// created. Clearing it signals hasErrors and wakes any waiting reader.
+				// created. Clearing it signals hasErrors and wakes any waiting reader. The field is
+				// already null here, so CloseProxy gets the client taken above.
 				var cc = OpenCaused;
 				OpenCaused = false;
 				if (cc)
 				{
-					CloseProxy();
+					CloseProxy(client);
 				}
 				try
 				{
@@ -660,7 +661,7 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 			return true;
 		}
 
-		private void CloseProxy()
+		private void CloseProxy(IDevCloudClient client)
 		{
 			if (this.disposed)
 			{
@@ -674,7 +675,7 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 			{
 				log.Debug($"{ChannelIdent}: Закрытие соединения. Время жизни соединения: {this.writeReadDelta0.Elapsed:hh\\:mm\\:ss}");
 			}
-			SafeGetClient()?.CloseProxy(this.sn);
+			client.CloseProxy(this.sn);
 		}
 
 		private void ClearIncome()
