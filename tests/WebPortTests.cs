@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -82,6 +84,28 @@ namespace Tests
 			Assert.Null(port.Read());
 			Assert.False(port.IsOpen);
 			Assert.False(port.Write(new byte[] { 1 }));
+		}
+
+		[Fact]
+		public void ReopenAfterAFailedWriteReleasesTheOldSocket()
+		{
+			using var port = new WebPort(new Uri($"tcp://127.0.0.1:{this.device.DevicePort}"));
+			Assert.True(port.Open(CancellationToken.None, true));
+			var socket = ConnectedSocketInode(this.device.DevicePort);
+
+			this.device.Dispose();
+			Assert.True(SpinWait.SpinUntil(() => !port.Write(new byte[] { 1 }), 5000));
+			Assert.False(port.Open(CancellationToken.None, true));
+
+			Assert.DoesNotContain($"socket:[{socket}]", Directory.GetFiles("/proc/self/fd").Select(fd => new FileInfo(fd).LinkTarget));
+		}
+
+		/// <summary> The inode of the established TCP socket whose remote end is the loopback port, from the kernel's tables </summary>
+		private static string ConnectedSocketInode(int port)
+		{
+			return File.ReadLines("/proc/net/tcp").Concat(File.ReadLines("/proc/net/tcp6"))
+				.Select(line => line.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+				.Single(fields => fields[2].EndsWith($":{port:X4}") && fields[3] == "01")[9];
 		}
 	}
 }

@@ -262,21 +262,19 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 		public void Close()
 		{
 			Check.RequireNotNull(this.uri);
-			// IsConnected is false once a closed flag is set. That is why callers close before
-			// they set closedByOtherSide or closedByException.
-			if (this.client != null && this.IsConnected())
+			// The client is closed whether it is connected or not, so the socket of a failed
+			// connect or of a link flagged as closed is released before the next attempt
+			// creates a new client.
+			if (this.client != null)
 			{
 				try
 				{
-					if (this.client.Connected)
+					if (this.client.Connected && log.IsDebugEnabled)
 					{
-						if (log.IsDebugEnabled)
-						{
-							log.Debug($"{this.ChannelIdent}: Закрытие канала связи…");
-						}
-
-						this.client.Close();
+						log.Debug($"{this.ChannelIdent}: Закрытие канала связи…");
 					}
+
+					this.client.Close();
 				}
 				catch (Exception exception)
 				{
@@ -364,8 +362,6 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 						log.Debug($"{this.ChannelIdent}: Закрытие соединения другой стороной.");
 					}
 
-					// Close must run before the flag is set. Once the flag is true, IsConnected is
-					// false and Close would skip the client.
 					this.Close();
 					this.closedByOtherSide = true;
 					return null;
