@@ -1,8 +1,16 @@
 namespace BaseAdapterTransport.Core.Transport.Impl
 {
+	/// <summary>
+	/// Встраивает сторожа между PC и устройством
+	/// </summary>
 	public class CryptoUsb
 		: CryptoWebPort
 	{
+		/// <summary>
+		/// Создает объект
+		/// </summary>
+		/// <param name="transport">транспортный канал</param>
+		/// <param name="md5">Ссылка на массив MD5</param>
 		public CryptoUsb(ITransportChannel transport, byte[] md5)
 			: base(transport, md5, true)
 		{
