@@ -371,7 +371,9 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 		/// <param name="disposing">Если <see langword="true" />, то освобождаются и управляемые ресурсы.</param>
 		private void Dispose(bool disposing)
 		{
-			if (!this.disposed)
+			// The finalizer leaves the children alone: they are managed objects that have
+			// finalizers of their own and may already have been finalized.
+			if (!this.disposed && disposing)
 			{
 				//// Начать закрывать соединения стоит с более высокого уровня
 				try
