@@ -201,10 +201,10 @@ namespace HidUtils
             }
             else if (vid == 11193 && pid == 0) // Пыльный артефакт RR-PROisp.UMT (2016г) 
             {
-                // productString must not be null here, because Contains would throw.
+                // A null productString, such as after a failed string read, gives Invalid.
                 int subType = (string.Equals(productString, "RR-PROisp.UMT")) 
                                 ? (int)FwCore.DevSubTypeEnum.TOSI_FlatScreen 
-                                    : productString.Contains("Tablo-RR-PRO") 
+                                    : productString?.Contains("Tablo-RR-PRO") == true 
                                         ? (int)FwCore.DevSubTypeEnum.DSP_FlatScreen : (int)FwCore.DevSubTypeEnum.Invalid;
 
                 tuples.Add(new TelvanorUsbDevUtil.UsbDescriptor(vid, new[] { pid }, (int)FwCore.DevTypeEnum.Forteresse, subType, 0,
@@ -448,10 +448,17 @@ namespace HidUtils
                 }
 
                 // Keys in the snapshot that are gone now raise DeviceDetach with the cached
-                // display name. The event is invoked while syncObj is held, so handlers run inside
-                // the lock.
+                // display name. A device still attached whose strings could not be read this time
+                // keeps its cached entry instead. The event is invoked while syncObj is held, so
+                // handlers run inside the lock.
                 foreach (var key in devCopy.Select(p => p.Key).Except(hidDevices.Keys))
                 {
+                    if (DeviceList.GetHidDevices().Any(hidDevice => hidDevice.GetFileSystemName() == key))
+                    {
+                        hidDevices[key] = devCopy[key].Value;
+                        continue;
+                    }
+
                     log.DebugFormat("Устройство отсоединено: {0}", devCopy[key].Value.Item2);
                     DeviceDetach?.Invoke(null, new DeviceDetachedEventArgs(devCopy[key].Value.Item2));
                 }
