@@ -371,8 +371,8 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 		/// <param name="disposing">Если <see langword="true" />, то освобождаются и управляемые ресурсы.</param>
 		private void Dispose(bool disposing)
 		{
-			// The finalizer leaves the children alone: they are managed objects that have
-			// finalizers of their own and may already have been finalized.
+			// The finalizer leaves the children alone: they are managed objects and may already
+			// have been finalized.
 			if (!this.disposed && disposing)
 			{
 				//// Начать закрывать соединения стоит с более высокого уровня

@@ -426,7 +426,9 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 		/// <param name="disposing">Если <see langword="true" />, то освобождаются и управляемые ресурсы.</param>
 		private void Dispose(bool disposing)
 		{
-			if (this.disposed)
+			// The finalizer leaves the timer, the lock and the nested transport alone: they are
+			// managed objects and may already have been finalized.
+			if (this.disposed || !disposing)
 			{
 				return;
 			}
@@ -435,8 +437,7 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 			{
 				try
 				{
-					// The lock is disposed only on an explicit Dispose. The finalizer path leaves
-					// it alone.
+					// The lock is disposed only on an explicit Dispose.
 					this.nestedTransportReadWriteLock.Dispose();
 				}
 				catch (Exception error)

@@ -228,9 +228,9 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 		/// <param name="disposing">Если <see langword="true" />, то освобождаются и управляемые ресурсы.</param>
 		private void Dispose(bool disposing)
 		{
-			// The disposing flag is not consulted, so the finalizer path also disposes Inner. The
-			// disposed flag limits this to once.
-			if (!this.disposed)
+			// Only an explicit Dispose disposes Inner, a managed object that the finalizer leaves
+			// alone. The disposed flag limits this to once.
+			if (!this.disposed && disposing)
 			{
 				DisposableExtensions.SafeSafeDispose(this.Inner);
 			}
