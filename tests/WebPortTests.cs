@@ -100,6 +100,25 @@ namespace Tests
 			Assert.DoesNotContain($"socket:[{socket}]", Directory.GetFiles("/proc/self/fd").Select(fd => new FileInfo(fd).LinkTarget));
 		}
 
+		[Fact]
+		public void AConnectThatTimesOutDoesNotOpenTheLinkLater()
+		{
+			// The listener's one place in its backlog is taken, so the next connect waits like a
+			// device that does not answer in time, until the place is freed.
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start(0);
+			var address = (IPEndPoint)listener.LocalEndpoint;
+			using var first = new TcpClient();
+			first.Connect(address);
+			using var port = new WebPort(new Uri($"tcp://127.0.0.1:{address.Port}"));
+
+			Assert.False(port.Open(CancellationToken.None, true));
+			listener.AcceptTcpClient().Dispose();
+
+			Assert.False(SpinWait.SpinUntil(() => port.IsOpen, 4000));
+			listener.Stop();
+		}
+
 		/// <summary> The inode of the established TCP socket whose remote end is the loopback port, from the kernel's tables </summary>
 		private static string ConnectedSocketInode(int port)
 		{

@@ -231,6 +231,9 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 
 				if (!connect.IsCompleted || this.client == null || !this.client.Connected)
 				{
+					// A connect still running after the timeout is stopped with its client, so it
+					// cannot open the link after Open has reported it unavailable.
+					this.Close();
 					return false;
 				}
 
