@@ -433,17 +433,13 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 				return;
 			}
 
-			if (disposing)
+			try
 			{
-				try
-				{
-					// The lock is disposed only on an explicit Dispose.
-					this.nestedTransportReadWriteLock.Dispose();
-				}
-				catch (Exception error)
-				{
-					log.Debug(this.nestedTransport.ChannelIdent + ": Ошибка при освобождении ресурсов.", error);
-				}
+				this.nestedTransportReadWriteLock.Dispose();
+			}
+			catch (Exception error)
+			{
+				log.Debug(this.nestedTransport.ChannelIdent + ": Ошибка при освобождении ресурсов.", error);
 			}
 
 			// Unsubscribing before disposing keeps any later Elapsed from reaching this instance.
