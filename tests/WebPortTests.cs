@@ -105,7 +105,7 @@ namespace Tests
 		{
 			// The listener's one place in its backlog is taken, so the next connect waits like a
 			// device that does not answer in time, until the place is freed.
-			var listener = new TcpListener(IPAddress.Loopback, 0);
+			using var listener = new TcpListener(IPAddress.Loopback, 0);
 			listener.Start(0);
 			var address = (IPEndPoint)listener.LocalEndpoint;
 			using var first = new TcpClient();
@@ -116,7 +116,6 @@ namespace Tests
 			listener.AcceptTcpClient().Dispose();
 
 			Assert.False(SpinWait.SpinUntil(() => port.IsOpen, 4000));
-			listener.Stop();
 		}
 
 		/// <summary> The inode of the established TCP socket whose remote end is the loopback port, from the kernel's tables </summary>
