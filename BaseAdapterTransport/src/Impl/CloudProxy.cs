@@ -170,7 +170,7 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 
 			public int CommandTimeout
 			{
-				get { return 5000; }
+				get { return commandTimeout; }
 			}
 
 			public int NextAttemptDelay
@@ -460,23 +460,23 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 			{
 				writeReadDelta1.Restart();
 			}
-			var sendDataOk = SendData(buffer);
+			var sendDataResult = SendData(buffer);
 			if (dbgEnabled )
 			{
 				writeReadDelta2.Restart();
 			}
 
 			// Обработка отказа отправки данных.
-			if (sendDataOk != 0)
+			if (sendDataResult != DevCloudClientErrors.Ok)
 			{
 				if (dbgEnabled)
 				{
-					log.Debug($"{ChannelIdent}: Не удалось отправить данные tm: {writeReadDelta0.Elapsed:hh\\:mm\\:ss}, {sendDataOk}");
+					log.Debug($"{ChannelIdent}: Не удалось отправить данные tm: {writeReadDelta0.Elapsed:hh\\:mm\\:ss}, {sendDataResult}");
 				}
-				// Any result other than zero counts as a failed send and ends the session.
+				// Any result other than Ok counts as a failed send and ends the session.
 				Close();
 			}
-			return sendDataOk == 0;
+			return sendDataResult == DevCloudClientErrors.Ok;
 		}
 
 		public void CancelIo()
@@ -734,8 +734,8 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 				this.incomeHasAnything.WaitHandle
 			}, timeout);
 			// WaitAny returns the lowest signalled index, so an error (index 0) wins over pending
-			// data when both are set. 258 is WaitHandle.WaitTimeout.
-			if (waitHandleSignaledIndex == 0 || waitHandleSignaledIndex == 258)
+			// data when both are set.
+			if (waitHandleSignaledIndex == 0 || waitHandleSignaledIndex == WaitHandle.WaitTimeout)
 			{
 				// hasErrors || Timeout
 				if (waitHandleSignaledIndex == 0)
