@@ -39,7 +39,7 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 		private readonly Stopwatch writeReadDelta1 = new Stopwatch();
 		private readonly Stopwatch writeReadDelta2 = new Stopwatch();
 
-		private CancellationToken shutdownToken = System.Threading.CancellationToken.None;
+		private CancellationToken shutdownToken = CancellationToken.None;
 
 		public CloudProxy([NotNull] string idSn)
 		{
@@ -58,7 +58,7 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 				throw new ArgumentException("Device serial number must not be null or empty", nameof(idSn));
 			}
 
-			this.idSn = idSn.Replace(" ", string.Empty).Replace("-", string.Empty).ToUpperInvariant();
+			this.idSn = this.sn;
 			this.incomeHasAnything = new ManualResetEventSlim(false);
 			this.hasErrors = new ManualResetEventSlim(false);
 		}
@@ -85,7 +85,7 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 
 		private static IConnectionParameters GetConnectionParameters(bool fastMode)
 		{
-			return fastMode ? new FastParameters() as IConnectionParameters : new Parameters();
+			return fastMode ? new FastParameters() : new Parameters();
 		}
 
 		private interface IConnectionParameters
@@ -488,14 +488,12 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 		{
 			// Runs Read on the calling thread with timeout 0, which waits up to DefaultNetTimeout.
 			// The returned task is already complete.
-			var result = Read();
-			return await Task.FromResult(result);
+			return await Task.FromResult(Read());
 		}
 
 		public async Task<bool> WriteAsync(byte[] buffer, CancellationToken token)
 		{
-			var result = Write(buffer);
-			return await Task.FromResult(result);
+			return await Task.FromResult(Write(buffer));
 		}
 
 		private void OnProxyData([NotNull] object sender, [NotNull] ProxyDataEventArgs proxyDataEventArgs)
@@ -535,8 +533,7 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 				log.Debug($"{this.channelIdent}: Принято оповещение об ошибке соединения для {ID}: {e.IdSn}: {e.ClientError}.");
 			}
 			var clientError = CloudClientErrorsConverter.ToCloudClientError(e.ClientError);
-			string eIdSn = e.IdSn;
-			DoError(eIdSn, clientError);
+			DoError(e.IdSn, clientError);
 
 			// В DoError произойдёт закрытие устройства, что и нужно.
 		}

@@ -66,8 +66,7 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 					result.AddRange(child.OpenErrors);
 				}
 
-				var readOnlyList = new ReadOnlyCollection<ErrorDescription>(result);
-				return readOnlyList;
+				return new ReadOnlyCollection<ErrorDescription>(result);
 			}
 		}
 
@@ -309,9 +308,7 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 				return null;
 			}
 
-			byte[] result = await this.currentTransport.ReadAsync(token).ConfigureAwait(false);
-
-			return result;
+			return await this.currentTransport.ReadAsync(token).ConfigureAwait(false);
 		}
 
 		#region Хелперы

@@ -77,11 +77,11 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 		}
 
 		/// <summary> Возвращает перечень ошибок, произошедших последнего открытия транспорта </summary>
-		public ICollection<ErrorDescription> OpenErrors { get; } = new System.Collections.Generic.List<ErrorDescription>();
+		public ICollection<ErrorDescription> OpenErrors { get; } = new List<ErrorDescription>();
 
 		private static IOpenParameters GetOpenParameters(bool fastMode)
 		{
-			return fastMode ? (IOpenParameters)new FastOpenParameters() : new OpenParameters();
+			return fastMode ? new FastOpenParameters() : new OpenParameters();
 		}
 
 		/// <summary>
