@@ -35,9 +35,9 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 
 		public ICollection<ErrorDescription> OpenErrors { get; } = new List<ErrorDescription>();
 
-		private readonly Stopwatch writeReadDelta0 = new Stopwatch();
-		private readonly Stopwatch writeReadDelta1 = new Stopwatch();
-		private readonly Stopwatch writeReadDelta2 = new Stopwatch();
+		private readonly Stopwatch proxyLifetime = new Stopwatch();
+		private readonly Stopwatch sinceWriteStart = new Stopwatch();
+		private readonly Stopwatch sinceWriteEnd = new Stopwatch();
 
 		private CancellationToken shutdownToken = CancellationToken.None;
 
@@ -377,9 +377,9 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 				// Read the flag before clearing it so CloseProxy runs only when the proxy was
 				// created. Clearing it signals hasErrors and wakes any waiting reader. The field is
 				// already null here, so CloseProxy gets the client taken above.
-				var cc = OpenCaused;
+				var proxyWasCreated = OpenCaused;
 				OpenCaused = false;
-				if (cc)
+				if (proxyWasCreated)
 				{
 					CloseProxy(client);
 				}
@@ -424,8 +424,8 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 			if (dbgEnabled)
 			{
 				// The timing stopwatches are only maintained while debug logging is on.
-				writeReadDelta1.Stop();
-				writeReadDelta2.Stop();
+				sinceWriteStart.Stop();
+				sinceWriteEnd.Stop();
 			}
 			if (dataReceived)
 			{
@@ -439,8 +439,8 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 			{
 				log.Debug(string.Format("{0}: Не получен ответ от устройства за {1}/{2}мс.",
 										ChannelIdent,
-										writeReadDelta1.ElapsedMilliseconds,
-										writeReadDelta2.ElapsedMilliseconds));
+										sinceWriteStart.ElapsedMilliseconds,
+										sinceWriteEnd.ElapsedMilliseconds));
 			}
 			return null;
 		}
@@ -458,12 +458,12 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 
 			if (dbgEnabled)
 			{
-				writeReadDelta1.Restart();
+				sinceWriteStart.Restart();
 			}
 			var sendDataResult = SendData(buffer);
 			if (dbgEnabled )
 			{
-				writeReadDelta2.Restart();
+				sinceWriteEnd.Restart();
 			}
 
 			// Обработка отказа отправки данных.
@@ -471,7 +471,7 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 			{
 				if (dbgEnabled)
 				{
-					log.Debug($"{ChannelIdent}: Не удалось отправить данные tm: {writeReadDelta0.Elapsed:hh\\:mm\\:ss}, {sendDataResult}");
+					log.Debug($"{ChannelIdent}: Не удалось отправить данные tm: {proxyLifetime.Elapsed:hh\\:mm\\:ss}, {sendDataResult}");
 				}
 				// Any result other than Ok counts as a failed send and ends the session.
 				Close();
@@ -652,7 +652,7 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 			}
 			if (log.IsDebugEnabled)
 			{
-				this.writeReadDelta0.Restart();
+				this.proxyLifetime.Restart();
 			}
 
 			return true;
@@ -666,11 +666,11 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 			}
 			if (log.IsDebugEnabled)
 			{
-				this.writeReadDelta0.Stop();
+				this.proxyLifetime.Stop();
 			}
 			if (log.IsDebugEnabled)
 			{
-				log.Debug($"{ChannelIdent}: Закрытие соединения. Время жизни соединения: {this.writeReadDelta0.Elapsed:hh\\:mm\\:ss}");
+				log.Debug($"{ChannelIdent}: Закрытие соединения. Время жизни соединения: {this.proxyLifetime.Elapsed:hh\\:mm\\:ss}");
 			}
 			client.CloseProxy(this.sn);
 		}
