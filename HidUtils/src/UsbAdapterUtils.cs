@@ -30,8 +30,8 @@ namespace HidUtils
         /// PublicationOnly can run GetTelvanorDevices on several threads at once. Each creation
         /// subscribes its own list, but only one instance is kept.
         /// </summary>
-        private static readonly Lazy<FilteredDeviceList> pvtDeviceList = new Lazy<FilteredDeviceList>(GetTelvanorDevices, LazyThreadSafetyMode.PublicationOnly);
-        private static FilteredDeviceList DeviceList => pvtDeviceList.Value;
+        private static readonly Lazy<FilteredDeviceList> lazyDeviceList = new Lazy<FilteredDeviceList>(GetTelvanorDevices, LazyThreadSafetyMode.PublicationOnly);
+        private static FilteredDeviceList DeviceList => lazyDeviceList.Value;
         private const string pidStr = " ProductID: ";
         
         /// <summary>
@@ -98,16 +98,16 @@ namespace HidUtils
         {
             lock (syncObj)
             {
-                string pvtDevName = hidDevice.GetFileSystemName();
+                string fileSystemName = hidDevice.GetFileSystemName();
                 // A cached name is returned without touching the device. On a miss, a single
                 // refresh pass is made before giving up with null.
-                if (hidDevices.TryGetValue(pvtDevName, out Tuple<HidDevice, string, string, int> tuple))
+                if (hidDevices.TryGetValue(fileSystemName, out Tuple<HidDevice, string, string, int> tuple))
                 {
                     productString = tuple.Item3;
                     return tuple.Item2;
                 }
                 InitHidDevicesList(onlyRefresh: true);
-                if (hidDevices.TryGetValue(pvtDevName, out tuple))
+                if (hidDevices.TryGetValue(fileSystemName, out tuple))
                 {
                     productString = tuple.Item3;
                     return tuple.Item2;
@@ -183,7 +183,7 @@ namespace HidUtils
         /// </summary>
         public static ICollection<TelvanorUsbDevUtil.UsbDescriptor> TryGetDevTypeAndSubtypeForUSBVidPid(int vid, int pid, string productString)
         {
-            var tuples = new List<TelvanorUsbDevUtil.UsbDescriptor>(1);
+            var descriptors = new List<TelvanorUsbDevUtil.UsbDescriptor>(1);
             // Two vendor and product id pairs are decided here instead of from ProductDescriptors.
             // With vid 1240, only pid 63 is special; other pids fall through and return an empty
             // list.
@@ -193,10 +193,10 @@ namespace HidUtils
                 {
                     // Any other product string gives subtype -1.
                     int subType = string.Equals(productString, "RR-PRO") ? (int)FwCore.DevSubTypeEnum.FireFighter_RR_Pro : -1;
-                    tuples.Add(new TelvanorUsbDevUtil.UsbDescriptor(vid, new[] {pid}, (int)FwCore.DevTypeEnum.Forteresse, subType, 0,
+                    descriptors.Add(new TelvanorUsbDevUtil.UsbDescriptor(vid, new[] {pid}, (int)FwCore.DevTypeEnum.Forteresse, subType, 0,
                         "Пыльный артефакт RR-PRO (2016г)",
                         FwCore.UsbTypeEnum.Invalid));
-                    return tuples;
+                    return descriptors;
                 }
             }
             else if (vid == 11193 && pid == 0) // Пыльный артефакт RR-PROisp.UMT (2016г) 
@@ -207,15 +207,15 @@ namespace HidUtils
                                     : productString?.Contains("Tablo-RR-PRO") == true 
                                         ? (int)FwCore.DevSubTypeEnum.DSP_FlatScreen : (int)FwCore.DevSubTypeEnum.Invalid;
 
-                tuples.Add(new TelvanorUsbDevUtil.UsbDescriptor(vid, new[] { pid }, (int)FwCore.DevTypeEnum.Forteresse, subType, 0,
+                descriptors.Add(new TelvanorUsbDevUtil.UsbDescriptor(vid, new[] { pid }, (int)FwCore.DevTypeEnum.Forteresse, subType, 0,
                     "Пыльный артефакт RR-PROisp.UMT или Tablo-RR-PRO",
                     FwCore.UsbTypeEnum.Invalid));
-                return tuples;
+                return descriptors;
             }
             else
-                tuples = ProductDescriptors
-                            .Where(tuple => tuple.Vid == vid && tuple.PiDs.Contains(pid)).ToList();
-            return tuples;
+                descriptors = ProductDescriptors
+                            .Where(descriptor => descriptor.Vid == vid && descriptor.PiDs.Contains(pid)).ToList();
+            return descriptors;
         }
         
 
@@ -393,17 +393,17 @@ namespace HidUtils
                     {
                         string hidDeviceName;
                         string productString;
-                        string pvtHidDevName = hidDevice.GetFileSystemName();
+                        string fileSystemName = hidDevice.GetFileSystemName();
 
                         // Already cached devices are skipped, so a refresh never re-reads strings
                         // from a device that is still present.
-                        if (!hidDevices.ContainsKey(pvtHidDevName))
+                        if (!hidDevices.ContainsKey(fileSystemName))
                         {
                             hidDeviceName = GetHidDeviceNameQuick(hidDevice, out productString);
                             // Devices whose name cannot be read are left out rather than cached
                             // with a null name, so a later refresh can try them again.
                             if (!string.IsNullOrWhiteSpace(hidDeviceName))
-                                hidDevices.AddOrUpdate(pvtHidDevName,
+                                hidDevices.AddOrUpdate(fileSystemName,
                                                        _ => Tuple.Create(hidDevice, hidDeviceName, productString, addPid ? hidDeviceProductID : 0),
                                                        (_, tuple) => Tuple.Create(hidDevice, hidDeviceName, productString, addPid ? hidDeviceProductID : 0));
                             else
@@ -426,7 +426,7 @@ namespace HidUtils
 
                 var stopwatch = new Stopwatch();
                 stopwatch.Start();
-                int i = 1;
+                int attempts = 1;
                 bool goodResult;
                 // Retries every 200 ms until all devices are named. Elapsed.Seconds is only the
                 // seconds component, which stays below 3 for the first three seconds. A refresh
@@ -435,7 +435,7 @@ namespace HidUtils
                        (stopwatch.Elapsed.Seconds < 3) && 
                        !onlyRefresh)
                 {
-                    i++;
+                    attempts++;
                     Thread.Sleep(200);
                 }
 
@@ -464,10 +464,10 @@ namespace HidUtils
                 }
 
                 if (goodResult)
-                    log.Debug($@"Список Telvanor HID-устройств заполнен успешно c {i} попытки.");
+                    log.Debug($@"Список Telvanor HID-устройств заполнен успешно c {attempts} попытки.");
                 else
                     log.Warn(
-                        $@"Список Telvanor HID-устройств построен с пропусками, было {i} попыток. Т.к. некоторых Telvanor HID-устройств так и не удалось получить описание, то такие устройства были пропущены.");
+                        $@"Список Telvanor HID-устройств построен с пропусками, было {attempts} попыток. Т.к. некоторых Telvanor HID-устройств так и не удалось получить описание, то такие устройства были пропущены.");
             }
         }
 
